@@ -1,0 +1,50 @@
+using System;
+using System.IO;
+using System.Linq;
+using MoreUIPanel;
+using MoreUIPanel.Example;
+using Xunit;
+
+// The plug-in keeps static state: tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace MoreUIPanel.Tests
+{
+    public class PanelTests : IDisposable
+    {
+        private static readonly string Dir = Path.GetDirectoryName(typeof(Plugin).Assembly.Location);
+        private static readonly string PosFile = Path.Combine(Dir, "panel.pos");
+        private static readonly string CfgFile = Path.Combine(Dir, "brametia.MoreUIPanel.cfg");
+
+        private readonly Host _host;
+
+        public PanelTests()
+        {
+            // A load reading this file puts the panel origin back at its default place.
+            File.Delete(CfgFile);
+            File.WriteAllText(PosFile, "base,10.0,-1.0\n");
+            new Host();
+            File.Delete(PosFile);
+            _host = new Host();
+        }
+
+        public void Dispose()
+        {
+            foreach (string key in new[] { "a", "b" }) Plugin.UnregisterLine(key);
+            File.Delete(PosFile);
+            File.Delete(CfgFile);
+        }
+
+        [Fact]
+        public void RegisteredLineIsDrawnAtPanelOriginAfterRefresh()
+        {
+            Plugin.RegisterLine("a", () => "[A] hello");
+            _host.Wait(0.1f);
+            Assert.DoesNotContain(_host.Labels, l => l.text == "[A] hello");
+            _host.Wait(0.5f);
+            var label = Assert.Single(_host.Labels, l => l.text == "[A] hello");
+            Assert.Equal(10f, label.rect.x);
+            Assert.InRange(label.rect.yMax, 1060f, 1080f);
+        }
+    }
+}
