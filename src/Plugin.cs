@@ -489,10 +489,9 @@ namespace MoreUIPanel
                     Line l = entries[i].Key;
                     Rect r = entries[i].Value;
                     // After sorting, each line starts at least 2 px below the bottom of the one
-                    // above, so lines with equal offsets stack instead of overlapping. The clamp
-                    // then keeps each rect inside the screen.
+                    // above, so lines with equal offsets stack instead of overlapping. Keeping
+                    // each rect inside the screen waits until the group has been moved up (①b).
                     if (i > 0) r.y = Mathf.Max(r.y, lastBottom);
-                    r = ClampToScreen(r);
                     planned.Add(r);
                     lastBottom = r.yMax + 2f;
                     entries[i] = new KeyValuePair<Line, Rect>(l, r);
@@ -503,18 +502,15 @@ namespace MoreUIPanel
                 {
                     float maxBottom = 0f;
                     foreach (var r in planned) maxBottom = Mathf.Max(maxBottom, r.yMax);
-                    // When every line fits on screen, the rects are already clamped, so overflow
-                    // is at most 4. This keeps a 4 px bottom margin: a last line ending at 1080 on
-                    // a 1080-high screen moves every line up by 4. No line is moved above 0.
+                    // The whole stack moves up by what it runs past a 4 px bottom margin, so
+                    // lines at the default origin stack upward from 4 px above the bottom edge.
+                    // No line is moved above 0; then each rect is kept inside the screen.
                     float overflow = maxBottom - Screen.height + 4f;
-                    if (overflow > 0f)
+                    for (int i = 0; i < entries.Count; i++)
                     {
-                        for (int i = 0; i < entries.Count; i++)
-                        {
-                            Rect r = entries[i].Value;
-                            r.y = Mathf.Max(0f, r.y - overflow);
-                            entries[i] = new KeyValuePair<Line, Rect>(entries[i].Key, r);
-                        }
+                        Rect r = entries[i].Value;
+                        if (overflow > 0f) r.y = Mathf.Max(0f, r.y - overflow);
+                        entries[i] = new KeyValuePair<Line, Rect>(entries[i].Key, ClampToScreen(r));
                     }
                 }
 

@@ -46,5 +46,18 @@ namespace MoreUIPanel.Tests
             Assert.Equal(10f, label.rect.x);
             Assert.InRange(label.rect.yMax, 1060f, 1080f);
         }
+
+        [Fact]
+        public void LinesAtDefaultOriginStackUpwardFromBottomMargin()
+        {
+            Plugin.RegisterLine("a", () => "[A] hello");
+            Plugin.RegisterLine("b", () => "[B] world");
+            _host.Wait(0.6f);
+            var rects = _host.Labels.Select(l => l.rect).OrderBy(r => r.y).ToList();
+            Assert.Equal(2, rects.Count);
+            Assert.True(rects[0].yMax <= rects[1].y, "lines overlap");
+            Assert.True(rects[0].y >= 0f);
+            Assert.Equal(1076f, rects[1].yMax);
+        }
     }
 }
