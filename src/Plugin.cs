@@ -689,6 +689,8 @@ namespace MoreUIPanel
                 if (ev == null) return;
                 if (ev.type == EventType.MouseDown && rect.Contains(ev.mousePosition))
                 {
+                    // Update saw the same press inside the panel box: only this line moves.
+                    _dragByMouse = false;
                     _dragging = true;
                     _dragLine = line;
                     _dragStartMouse = ev.mousePosition;

@@ -59,5 +59,22 @@ namespace MoreUIPanel.Tests
             Assert.True(rects[0].y >= 0f);
             Assert.Equal(1076f, rects[1].yMax);
         }
+
+        [Fact]
+        public void DraggingOneLineMovesOnlyThatLine()
+        {
+            Plugin.RegisterLine("a", () => "[A] hello");
+            Plugin.RegisterLine("b", () => "[B] world");
+            _host.Wait(0.6f);
+            var before = _host.Labels.Single(l => l.text == "[B] world").rect;
+            _host.Key("F2");
+            _host.Down(50f, 1030f);
+            _host.Drag(150f, 980f);
+            _host.Up(150f, 980f);
+            _host.Key("F2");
+            Assert.Equal(110f, _host.Labels.Single(l => l.text == "[A] hello").rect.x);
+            Assert.Equal(before, _host.Labels.Single(l => l.text == "[B] world").rect);
+            Assert.Equal(new[] { "base,10.0,-1.0", "a,100.0,-50.0" }, File.ReadAllLines(PosFile));
+        }
     }
 }
