@@ -28,6 +28,7 @@ namespace MoreUIPanel
         // 注册的行：外部模组往这里塞委托就行
         private static readonly List<Line> _lines = new List<Line>();
         private static readonly Dictionary<string, Line> _index = new Dictionary<string, Line>();
+        private static readonly Dictionary<string, Vector2> _savedOffsets = new Dictionary<string, Vector2>();
         private static string _posFile;
         private static GUIStyle _style;
         private static int _styleFontSize = -1;
@@ -226,6 +227,13 @@ namespace MoreUIPanel
                     return;
                 }
                 var line = new Line { Key = key, Provider = textProvider, FontSize = fontSize, OffsetX = offsetX, OffsetY = offsetY };
+                // 启动时从 panel.pos 读到的偏移，等到该行注册时交给它
+                if (_savedOffsets.TryGetValue(key, out Vector2 saved))
+                {
+                    line.OffsetX = saved.x;
+                    line.OffsetY = saved.y;
+                    _savedOffsets.Remove(key);
+                }
                 _lines.Add(line);
                 _index[key] = line;
             }
@@ -807,16 +815,17 @@ namespace MoreUIPanel
                         _baseY = by;
                         continue;
                     }
-                    // Only keys already in _index when LoadPos runs receive saved offsets, because
-                    // it is called from Awake. A line registered afterwards keeps the offsets
-                    // passed to RegisterLine, and re-registering an existing key overwrites
-                    // whatever was loaded.
-                    if (p.Length >= 3 && _index.TryGetValue(p[0], out Line l) &&
+                    // A key already in _index gets its saved offset now. LoadPos runs from Awake,
+                    // before most mods register their lines, so the offsets of other keys wait in
+                    // _savedOffsets until RegisterLine adds that key. Re-registering an existing
+                    // key overwrites whatever was loaded.
+                    if (p.Length >= 3 &&
                         float.TryParse(p[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float ox) &&
                         float.TryParse(p[2], NumberStyles.Float, CultureInfo.InvariantCulture, out float oy))
                     {
                         // 坐标超出当前屏幕 => 视为失效，复位，防止“消失”
                         if (Mathf.Abs(ox) > Screen.width || Mathf.Abs(oy) > Screen.height) { ox = 0f; oy = 0f; }
+                        if (!_index.TryGetValue(p[0], out Line l)) { _savedOffsets[p[0]] = new Vector2(ox, oy); continue; }
                         l.OffsetX = ox;
                         l.OffsetY = oy;
                     }

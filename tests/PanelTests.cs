@@ -76,5 +76,25 @@ namespace MoreUIPanel.Tests
             Assert.Equal(before, _host.Labels.Single(l => l.text == "[B] world").rect);
             Assert.Equal(new[] { "base,10.0,-1.0", "a,100.0,-50.0" }, File.ReadAllLines(PosFile));
         }
+
+        [Fact]
+        public void DraggedLineOffsetIsRestoredWhenRegisteredAfterNextLoad()
+        {
+            Plugin.RegisterLine("a", () => "[A] hello");
+            _host.Wait(0.6f);
+            _host.Key("F2");
+            _host.Down(50f, 1060f);
+            _host.Drag(150f, 1010f);
+            _host.Up(150f, 1010f);
+            _host.Key("F2");
+            Plugin.UnregisterLine("a");
+
+            var next = new Host();
+            Plugin.RegisterLine("a", () => "[A] hello");
+            next.Wait(0.6f);
+            var label = Assert.Single(next.Labels);
+            Assert.Equal(110f, label.rect.x);
+            Assert.Equal(1018f, label.rect.y);
+        }
     }
 }
