@@ -569,7 +569,8 @@ namespace MoreUIPanel
                             _dragStartOffset = new Vector2(_baseX, _baseY < 0f ? Screen.height - 12f : _baseY);
                             ev.Use();
                         }
-                        else if (_dragging && _dragLine == null && ev.type == EventType.MouseDrag)
+                        // A drag that Update began (_dragByMouse) is moved there, not here.
+                        else if (_dragging && _dragLine == null && !_dragByMouse && ev.type == EventType.MouseDrag)
                         {
                             Vector2 d = ev.mousePosition - _dragStartMouse;
                             _baseX = Mathf.Clamp(_dragStartOffset.x + d.x, 0f, Screen.width - 40f);

@@ -232,6 +232,7 @@ namespace UnityEngine
         public string text;
         public Color color;
         public string font;
+        public int fontSize;
     }
 
     public static class GUI
@@ -244,7 +245,7 @@ namespace UnityEngine
 
         public static void Label(Rect position, string text, GUIStyle style)
         {
-            Labels.Add(new DrawnLabel { rect = position, text = text, color = style.normal.textColor, font = style.font?.name });
+            Labels.Add(new DrawnLabel { rect = position, text = text, color = style.normal.textColor, font = style.font?.name, fontSize = style.fontSize });
         }
 
         public static void DrawTexture(Rect position, Texture image)
