@@ -115,8 +115,7 @@ namespace UnityEngine
     public enum CursorLockMode
     {
         None,
-        Locked,
-        Confined
+        Locked
     }
 
     public static class Cursor
@@ -128,19 +127,14 @@ namespace UnityEngine
     public enum FontStyle
     {
         Normal,
-        Bold,
-        Italic,
-        BoldAndItalic
+        Bold
     }
 
     public enum TextAnchor
     {
         UpperLeft,
-        UpperCenter,
         UpperRight,
-        MiddleLeft,
-        MiddleCenter,
-        MiddleRight
+        MiddleCenter
     }
 
     public class Font
