@@ -46,6 +46,13 @@ namespace MoreUIPanel.Tests
             return _host.Labels.Single(l => l.text == text);
         }
 
+        private void ShowTwoLines()
+        {
+            Plugin.RegisterLine("a", () => "[A] hello");
+            Plugin.RegisterLine("b", () => "[B] world");
+            _host.Wait(0.6f);
+        }
+
         [Fact]
         public void LoadBindsFiveSettingsAndLogs()
         {
@@ -94,9 +101,7 @@ namespace MoreUIPanel.Tests
         [Fact]
         public void LinesAtDefaultOriginStackUpwardFromBottomMargin()
         {
-            Plugin.RegisterLine("a", () => "[A] hello");
-            Plugin.RegisterLine("b", () => "[B] world");
-            _host.Wait(0.6f);
+            ShowTwoLines();
             var rects = _host.Labels.Select(l => l.rect).OrderBy(r => r.y).ToList();
             Assert.Equal(2, rects.Count);
             Assert.True(rects[0].yMax <= rects[1].y, "lines overlap");
@@ -107,9 +112,7 @@ namespace MoreUIPanel.Tests
         [Fact]
         public void UnregisteredLineIsNoLongerDrawn()
         {
-            Plugin.RegisterLine("a", () => "[A] hello");
-            Plugin.RegisterLine("b", () => "[B] world");
-            _host.Wait(0.6f);
+            ShowTwoLines();
             Plugin.UnregisterLine("a");
             _host.Wait(0.6f);
             Assert.Equal("[B] world", Assert.Single(_host.Labels).text);
@@ -266,9 +269,7 @@ namespace MoreUIPanel.Tests
         [Fact]
         public void PressOnPanelPaddingDragsTheWholePanel()
         {
-            Plugin.RegisterLine("a", () => "[A] hello");
-            Plugin.RegisterLine("b", () => "[B] world");
-            _host.Wait(0.6f);
+            ShowTwoLines();
             _host.Key("F2");
             _host.Down(8f, 1060f);
             _host.Drag(108f, 960f);
@@ -282,9 +283,7 @@ namespace MoreUIPanel.Tests
         [Fact]
         public void DraggingOneLineMovesOnlyThatLine()
         {
-            Plugin.RegisterLine("a", () => "[A] hello");
-            Plugin.RegisterLine("b", () => "[B] world");
-            _host.Wait(0.6f);
+            ShowTwoLines();
             Rect before = Label("[B] world").rect;
             _host.Key("F2");
             _host.Down(50f, 1030f);
