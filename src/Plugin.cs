@@ -846,13 +846,15 @@ namespace MoreUIPanel
                 {
                     foreach (var l in _lines)
                     {
-                        // Offsets within 0.01 of zero are not written, and only lines registered
-                        // now are written, so saved offsets of unregistered keys disappear after
-                        // the next save. "F1" with the invariant culture matches the parse in
-                        // LoadPos on any locale, e.g. 12.34 is written as "12.3".
+                        // Offsets within 0.01 of zero are not written. "F1" with the invariant
+                        // culture matches the parse in LoadPos on any locale, e.g. 12.34 is
+                        // written as "12.3".
                         if (Math.Abs(l.OffsetX) > 0.01f || Math.Abs(l.OffsetY) > 0.01f)
                             sb.AppendLine(l.Key + "," + l.OffsetX.ToString("F1", CultureInfo.InvariantCulture) + "," + l.OffsetY.ToString("F1", CultureInfo.InvariantCulture));
                     }
+                    // Loaded offsets of keys not registered yet are kept for a later start.
+                    foreach (var kv in _savedOffsets)
+                        sb.AppendLine(kv.Key + "," + kv.Value.x.ToString("F1", CultureInfo.InvariantCulture) + "," + kv.Value.y.ToString("F1", CultureInfo.InvariantCulture));
                 }
                 File.WriteAllText(_posFile, sb.ToString());
             }

@@ -319,7 +319,11 @@ namespace MoreUIPanel.Tests
             _host.Key("F2");
             Plugin.UnregisterLine("a");
 
+            // A save before "a" registers keeps its offset for the start after that.
             _host = new Host();
+            _host.Key("F2");
+            _host.Key("F2");
+            Assert.Contains("a,100.0,-50.0", File.ReadAllLines(PosFile));
             Plugin.RegisterLine("a", () => "[A] hello");
             _host.Wait(0.6f);
             Rect r = Label("[A] hello").rect;
