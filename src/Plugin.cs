@@ -33,7 +33,6 @@ namespace MoreUIPanel
         private static GUIStyle _style;
         private static int _styleFontSize = -1;
         private static string _lang = "中文";
-        private static System.Text.StringBuilder _sb = new System.Text.StringBuilder(512);
         private static float _baseX = 10f;
         private static float _baseY = -1f;   // 负数 = 贴屏幕底部
 
@@ -277,7 +276,6 @@ namespace MoreUIPanel
                 {
                     try
                     {
-                        _sb.Clear();
                         // Providers run here on the refresh timer, not in OnGUI, which only reads
                         // Cache. A null result or a thrown exception leaves an empty cache, and
                         // OnGUI skips empty lines, so that line is hidden until a later refresh
