@@ -489,7 +489,6 @@ namespace MoreUIPanel
 
                 // ① 安全检查：防止两行互相顶死（例如某一行偏移过大盖住了下一行）。
                 float lastBottom = float.NegativeInfinity;
-                List<Rect> planned = new List<Rect>();
                 for (int i = 0; i < entries.Count; i++)
                 {
                     Line l = entries[i].Key;
@@ -498,16 +497,15 @@ namespace MoreUIPanel
                     // above, so lines with equal offsets stack instead of overlapping. Keeping
                     // each rect inside the screen waits until the group has been moved up (①b).
                     if (i > 0) r.y = Mathf.Max(r.y, lastBottom);
-                    planned.Add(r);
                     lastBottom = r.yMax + 2f;
                     entries[i] = new KeyValuePair<Line, Rect>(l, r);
                 }
 
                 // ①b 若越出屏幕底部，整组上移补偿
-                if (planned.Count > 0)
+                if (entries.Count > 0)
                 {
                     float maxBottom = 0f;
-                    foreach (var r in planned) maxBottom = Mathf.Max(maxBottom, r.yMax);
+                    foreach (var e in entries) maxBottom = Mathf.Max(maxBottom, e.Value.yMax);
                     // The whole stack moves up by what it runs past a 4 px bottom margin, so
                     // lines at the default origin stack upward from 4 px above the bottom edge.
                     // No line is moved above 0; then each rect is kept inside the screen.
